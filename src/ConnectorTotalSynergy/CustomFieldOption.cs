@@ -1,0 +1,11 @@
+using System;
+
+namespace ConnectorTotalSynergy
+{
+    [Serializable()]
+    public class CustomFieldOption
+    {
+        public string id { get; set; }
+        public string name { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace ConnectorTotalSynergy
+{
+    [Serializable()]
+    public class NoteDataObject
+    {
+        public List<NoteItem> items { get; set; }
+        public int currentPage { get; set; }
+        public bool hasNext { get; set; }
+        public int totalPages { get; set; }
+    }
+}

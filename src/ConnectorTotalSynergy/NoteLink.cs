@@ -1,0 +1,10 @@
+using System;
+
+namespace ConnectorTotalSynergy
+{
+    [Serializable()]
+    public class NoteLink
+    {
+        public int? projectId { get; set; }
+    }
+}
