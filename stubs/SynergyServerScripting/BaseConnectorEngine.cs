@@ -81,17 +81,14 @@ namespace SynergyServerScripting.Connectors
             return new Attribute { Name = name, Value = value };
         }
 
-        // The entity's attribute for a mapped source field, carrying the mapped attribute id; null when the field is not mapped.
+        // The entity's attribute for a mapped source field; null when the field is not mapped.
         protected Attribute ResolveMappedAttrib(AttributedImportEntity entity, string source_field)
         {
-            ConnectorMapping mapping = _connector_instance?.mappings?.FirstOrDefault(m => m.source_field == source_field);
-            Attribute attribute = entity?.Attributes?.FirstOrDefault(a => a.Name == source_field);
-            if (mapping == null || attribute == null)
+            if (_connector_instance?.mappings == null || !_connector_instance.mappings.Any(m => m.source_field == source_field))
             {
                 return null;
             }
-            attribute.AttributeID = mapping.attributeid;
-            return attribute;
+            return entity?.Attributes?.FirstOrDefault(a => a.Name == source_field);
         }
 
         protected void MarkFilterEntityIncluded<T>(List<T> entities, Func<T, bool> predicate) where T : ImportEntity

@@ -30,7 +30,6 @@ namespace Contracts.Data.ImportModel
     {
         public string Name { get; set; }
         public object Value { get; set; }
-        public Guid? AttributeID { get; set; }
     }
 
     public class AttributeList : List<Attribute>
@@ -51,12 +50,10 @@ namespace Contracts.Data.ImportModel
 
     public class AttributeIdentity : Identity
     {
-        public Attribute Attribute { get; set; }
     }
 
     public class PropertyIdentity : Identity
     {
-        public string PropertyName { get; set; }
     }
 
     public class EntityIdIdentity : Identity
@@ -80,13 +77,13 @@ namespace Contracts.Data.ImportModel
         {
             if (attribute != null)
             {
-                AddIdentity(new AttributeIdentity { Attribute = attribute, UniqueID = attribute.Value?.ToString() });
+                AddIdentity(new AttributeIdentity { UniqueID = attribute.Value?.ToString() });
             }
         }
 
         public void IdentifyByProperty(string property_name)
         {
-            AddIdentity(new PropertyIdentity { PropertyName = property_name, UniqueID = GetType().GetProperty(property_name)?.GetValue(this)?.ToString() });
+            AddIdentity(new PropertyIdentity { UniqueID = GetType().GetProperty(property_name)?.GetValue(this)?.ToString() });
         }
 
         public void IdentifyByEntityID(Guid entity_id)
