@@ -31,7 +31,8 @@ namespace ConnectorTotalSynergy.Example
                 }
                 else if (args[i].Contains('='))
                 {
-                    manual_mode_settings.Add(new ConnectorManualModeSetting { Name = args[i].Split('=')[0].Trim(), Value = args[i].Substring(args[i].IndexOf('=') + 1) });
+                    string[] setting = args[i].Split('=', 2);
+                    manual_mode_settings.Add(new ConnectorManualModeSetting { Name = setting[0].Trim(), Value = setting[1] });
                 }
             }
             if (command != "attributes" && command != "extract" && command != "test")
@@ -94,7 +95,10 @@ namespace ConnectorTotalSynergy.Example
             foreach (Project project in model.Projects)
             {
                 Console.WriteLine("  " + project.Name + Marks(project) + ": " + project.Description);
-                project.Attributes.Where(a => Describe(a.Value) != "").ToList().ForEach(a => Console.WriteLine("    " + a.Name + " = " + Describe(a.Value)));
+                foreach (var (name, text) in project.Attributes.Select(a => (a.Name, Describe(a.Value))).Where(a => a.Item2 != ""))
+                {
+                    Console.WriteLine("    " + name + " = " + text);
+                }
                 project.Notes.ForEach(n => Console.WriteLine("    Note " + n.ExternalID + " '" + n.Subject + "' from " + Describe(n.From) + ": " + n.Body));
             }
         }

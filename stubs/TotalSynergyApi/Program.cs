@@ -82,8 +82,10 @@ namespace TotalSynergyApi
                 string contact_id = Query(request, "ContactId");
                 JsonNode project = Items(data, "projects").FirstOrDefault(p => Text(p, "id") == Query(request, "ProjectId"));
                 JsonNode contact = Items(data, "contacts").FirstOrDefault(c => Text(c, "id") == contact_id);
+                bool is_manager = project != null && Text(project, "managerId") == contact_id;
+                bool is_primary = project != null && Text(project, "primaryContactId") == contact_id;
                 JsonArray items = new JsonArray();
-                if (project != null && contact != null && (Text(project, "managerId") == contact_id || Text(project, "primaryContactId") == contact_id))
+                if (contact != null && (is_manager || is_primary))
                 {
                     items.Add(new JsonObject
                     {
@@ -91,8 +93,8 @@ namespace TotalSynergyApi
                         ["name"] = Text(contact, "name"),
                         ["contactTypeId"] = contact["contactTypeId"]?.DeepClone(),
                         ["projectId"] = Text(project, "id"),
-                        ["isManager"] = Text(project, "managerId") == contact_id,
-                        ["isPrimary"] = Text(project, "primaryContactId") == contact_id,
+                        ["isManager"] = is_manager,
+                        ["isPrimary"] = is_primary,
                         ["contact"] = contact.DeepClone()
                     });
                 }
