@@ -6,6 +6,7 @@ using SynergyServerScripting;
 using SynergyServerScripting.Helpers;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -119,7 +120,7 @@ namespace ConnectorTotalSynergy.Example
                 case EnumValue enum_value:
                     return enum_value.string_value ?? "";
                 case Contracts.Data.ImportModel.Address address:
-                    return string.Join(", ", new[] { address.Address1, address.Address2, address.Suburb, address.State, address.PostCode, address.Country }.Where(s => !string.IsNullOrWhiteSpace(s)));
+                    return string.Join(", ", new[] { address.Address1, address.Address2, address.Suburb, address.State, address.PostCode, address.Country, address.Latitude?.ToString(CultureInfo.InvariantCulture), address.Longitude?.ToString(CultureInfo.InvariantCulture) }.Where(s => !string.IsNullOrWhiteSpace(s)));
                 case DateTime date:
                     return date.ToString("yyyy-MM-dd HH:mm:ss");
                 default:

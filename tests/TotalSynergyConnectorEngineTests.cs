@@ -64,6 +64,21 @@ namespace ConnectorTotalSynergy.Tests
             return entity.Attributes.Single(a => a.Name == name).Value;
         }
 
+        // As a server whose culture writes other date and time separators, and other AM/PM designators.
+        private static T InCulture<T>(string culture_name, Func<T> run)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture_name);
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         private static DateTime Expiry(TotalSynergyConnectorEngine engine, string setting)
         {
             return DateTime.ParseExact(engine.RequiredServerSettings[setting], _date_format, CultureInfo.InvariantCulture);
@@ -72,10 +87,10 @@ namespace ConnectorTotalSynergy.Tests
 
         #region [Sign In]
         [Fact]
-        public void SignIn_GetsTokenOnFirstRunThenRefreshesItOnceExpired()
+        public void SignIn_GetsTokenOnFirstRunThenRefreshesItOnceExpiredWhateverTheCulture()
         {
             TotalSynergyConnectorEngine first_run = CreateEngine(ConnectorRunType.Scheduled);
-            first_run.ExtractPreLoadAttributes();
+            InCulture("fi-FI", first_run.ExtractPreLoadAttributes);
             string first_token = first_run.RequiredServerSettings["TotlSynergyAccessToken"];
             Assert.False(string.IsNullOrEmpty(first_token));
             Assert.False(string.IsNullOrEmpty(first_run.RequiredServerSettings["TotlSynergyRefreshToken"]));
@@ -85,7 +100,7 @@ namespace ConnectorTotalSynergy.Tests
             TotalSynergyConnectorEngine second_run = CreateEngine(ConnectorRunType.Scheduled);
             second_run.RequiredServerSettings = new Dictionary<string, string>(first_run.RequiredServerSettings);
             second_run.RequiredServerSettings["TotlSynergyTokenExpiry"] = DateTime.UtcNow.AddMinutes(-1).ToString(_date_format, CultureInfo.InvariantCulture);
-            Assert.NotEmpty(second_run.ExtractPreLoadAttributes());
+            Assert.NotEmpty(InCulture("fi-FI", second_run.ExtractPreLoadAttributes));
             Assert.NotEqual(first_token, second_run.RequiredServerSettings["TotlSynergyAccessToken"]);
             Assert.True(Expiry(second_run, "TotlSynergyTokenExpiry") > DateTime.UtcNow);
         }
@@ -149,7 +164,10 @@ namespace ConnectorTotalSynergy.Tests
             Project library = model.Projects[0];
             Assert.Same(model.Contacts[0], Value(library, "Total Synergy Project Manager"));
             Assert.Same(model.Contacts[2], Value(library, "Total Synergy Project Primary Contact"));
-            Assert.Equal("Abbotsford", ((Contracts.Data.ImportModel.Address)Value(library, "Project Address")).Suburb);
+            Contracts.Data.ImportModel.Address library_address = (Contracts.Data.ImportModel.Address)Value(library, "Project Address");
+            Assert.Equal("Abbotsford", library_address.Suburb);
+            Assert.Equal(-37.8, library_address.Latitude);
+            Assert.Equal(145.0, library_address.Longitude);
             Assert.Equal("In Progress", ((EnumValue)Value(library, "Total Synergy Project Status")).string_value);
             Assert.Equal("Local Heritage", Value(library, "Heritage Category"));
             Assert.Equal(new DateTime(2026, 3, 15), Value(library, "Permit Date"));
@@ -162,12 +180,15 @@ namespace ConnectorTotalSynergy.Tests
         }
 
         [Fact]
-        public void FullImport_TakesInactiveContactsAndOnlyJobsUpdatedSinceLastRunWhenConfigured()
+        public void FullImport_TakesInactiveContactsAndOnlyJobsUpdatedSinceLastRunWhenConfiguredWhateverTheCulture()
         {
             TotalSynergyConnectorEngine engine = CreateEngine(ConnectorRunType.Scheduled, null, null,
                 ("Import inactive contacts", "1"), ("Only import the jobs created/updated after the last connector run", "1"));
-            engine.LastUpdatedDateTime = new DateTime(2026, 5, 1);
-            ModelRoot model = engine.ExtractData();
+            ModelRoot model = InCulture("fi-FI", () =>
+            {
+                engine.LastUpdatedDateTime = new DateTime(2026, 5, 1);
+                return engine.ExtractData();
+            });
 
             Assert.Contains(model.Contacts, c => c.FirstName == "Dan");
             Assert.Equal(new[] { "Harbour Wharf Upgrade", "Office  Fit out" }, model.Projects.Select(p => p.Name));

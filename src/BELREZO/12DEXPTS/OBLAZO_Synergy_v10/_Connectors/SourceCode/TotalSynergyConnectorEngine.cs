@@ -370,7 +370,7 @@ namespace ConnectorTotalSynergy
                 // Refresh token has 1 month expiry after the acess token is only 30 mins (this is the docs say)
                 refresh_date = refresh_date.AddDays(-1);
                 refresh_date = refresh_date.AddMonths(1);
-                refresh_token_expiry_datetime_string = refresh_date.ToString(_date_format);
+                refresh_token_expiry_datetime_string = refresh_date.ToString(_date_format, CultureInfo.InvariantCulture);
 
                 _server_settings["TotlSynergyAccessToken"] = token;
                 _server_settings["TotlSynergyRefreshToken"] = refresh_token;
@@ -409,7 +409,7 @@ namespace ConnectorTotalSynergy
             ConnectorConfigInfo only_last_updated_configuration = _connector_instance.configuration.FirstOrDefault(c => c.name == "Only import the jobs created/updated after the last connector run");
             if (!string.IsNullOrWhiteSpace(only_last_updated_configuration?.value) && only_last_updated_configuration.value == "1" && LastUpdatedDateTime > DateTime.MinValue)
             {
-                base_url += "&UpdatedDate=" + LastUpdatedDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss");
+                base_url += "&UpdatedDate=" + LastUpdatedDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
             _logger.LogMessage("Import jobs started", LogLevel.Default);
@@ -444,8 +444,8 @@ namespace ConnectorTotalSynergy
                                     State = item.address.state,
                                     Country = item.address.country,
                                     PostCode = item.address.zipCode,
-                                    Latitude = item.address.latitude > 0 ? item.address.latitude : (double?)null,
-                                    Longitude = item.address.longitude > 0 ? item.address.longitude : (double?)null
+                                    Latitude = item.address.latitude != 0 ? item.address.latitude : (double?)null,
+                                    Longitude = item.address.longitude != 0 ? item.address.longitude : (double?)null
                                 };
                             }
                            
