@@ -52,7 +52,7 @@ namespace ConnectorTotalSynergy
         }
 
         // Constructor for unit testing
-        public TotalSynergyConnectorEngine(ConnectorInfo connector_instance, ILogger logger, ConnectorRunType connector_run_type, ITotalSynergyService total_synergy_service) : this(connector_instance, logger, connector_run_type, null as List<ConnectorManualModeSetting>, null)
+        public TotalSynergyConnectorEngine(ConnectorInfo connector_instance, ILogger logger, ConnectorRunType connector_run_type, ITotalSynergyService total_synergy_service) : this(connector_instance, logger, connector_run_type, null, null)
         {
             _total_synergy_service = total_synergy_service;
         }
@@ -409,7 +409,7 @@ namespace ConnectorTotalSynergy
             ConnectorConfigInfo only_last_updated_configuration = _connector_instance.configuration.FirstOrDefault(c => c.name == "Only import the jobs created/updated after the last connector run");
             if (!string.IsNullOrWhiteSpace(only_last_updated_configuration?.value) && only_last_updated_configuration.value == "1" && LastUpdatedDateTime > DateTime.MinValue)
             {
-                base_url += "&UpdatedDate=" + LastUpdatedDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
+                base_url += "&UpdatedDate=" + LastUpdatedDateTime.ToString(_attribute_date_format, CultureInfo.InvariantCulture);
             }
 
             _logger.LogMessage("Import jobs started", LogLevel.Default);
@@ -431,8 +431,7 @@ namespace ConnectorTotalSynergy
                         {
                             // add address to the model
                             #region [Address]
-                            var name = item.name;
-                            name = RemoveInvalidWindowsCharacters(name);
+                            var name = RemoveInvalidWindowsCharacters(item.name);
                             ImportModelAddress address_model = null;
                             if (item.address !=null)// address_model for Total Synergy project
                             {
@@ -658,14 +657,11 @@ namespace ConnectorTotalSynergy
             {
                 return null;
             }
-            if (project_contact_item?.contact == null)
+            if (project_contact_item.contact == null)
             {
                 return null;
             }
-            var contact_data = project_contact_item?.contact;
-
-            var firstName = contact_data.firstName;
-            var lastname = contact_data.lastName;
+            var contact_data = project_contact_item.contact;
 
             #region[EnumValue]
             EnumValue contact_status_enum = new EnumValue();
@@ -710,8 +706,8 @@ namespace ConnectorTotalSynergy
 
             var project_contact = new Contact()
             {
-                FirstName = firstName,
-                LastName = lastname,
+                FirstName = contact_data.firstName,
+                LastName = contact_data.lastName,
                 Email = contact_data.email ?? "",
                 Attributes = attributes_list
             };
@@ -1085,7 +1081,7 @@ namespace ConnectorTotalSynergy
                     {
                         var contact = _contacts.TryGetValue(item.id, out Contact value) ? value : CreateContact(item);
 
-                        if (contact is Contact existing_contact)
+                        if (contact != null)
                         {
                             if (value == null)
                             {
@@ -1132,9 +1128,6 @@ namespace ConnectorTotalSynergy
             {
                 return null;
             }
-            var firstName = item.firstName;
-            var lastname = item.lastName;
-
 
             #region[EnumValue]
             EnumValue contact_status_enum = new EnumValue();
@@ -1178,8 +1171,8 @@ namespace ConnectorTotalSynergy
 
             var contact = new Contact()
             {
-                FirstName = firstName,
-                LastName = lastname,
+                FirstName = item.firstName,
+                LastName = item.lastName,
                 Email = item.email ?? "",
                 Attributes = attributes_list
             };
@@ -1306,7 +1299,7 @@ namespace ConnectorTotalSynergy
                 case (int)TotalSynergyConstants.DataTypeId.SingleSelectDropDown:
                     if (!string.IsNullOrWhiteSpace(value))
                     {
-                        int index = value.IndexOf('$', startIndex: 0);
+                        int index = value.IndexOf('$');
                         if (index >= 0 && value.Length > index + 1)
                         {
                             value = value.Substring(index + 1);
@@ -1491,7 +1484,7 @@ namespace ConnectorTotalSynergy
         /// <returns>The return string does not contain invalid chars</returns>
         private string RemoveInvalidWindowsCharacters(string project_name)
         {
-            char[] invalidPathChars = Path.GetInvalidPathChars().Union<char>(Path.GetInvalidFileNameChars()).ToArray<char>();
+            char[] invalidPathChars = Path.GetInvalidPathChars().Union(Path.GetInvalidFileNameChars()).ToArray();
             foreach (char windowsChar in invalidPathChars)
             {
                 project_name = project_name.Replace(windowsChar, ' ');
